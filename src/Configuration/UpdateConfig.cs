@@ -9,4 +9,9 @@ public class UpdateConfig
     /// </summary>
     public bool CheckEnabled { get; set; } = true;
     public bool NotifyOnNewVersion { get; set; } = true;
+
+    /// <summary>
+    /// The update server's check endpoint; a setting, so a run can point it at a server it can reach.
+    /// </summary>
+    public string Endpoint { get; set; } = "https://updates.example/api/updatecheck";
 }

@@ -47,7 +47,7 @@ public sealed class LicenseExpiryNotifier
         return outlook.Kind switch
         {
             LicenseOutlookKind.TrialEnding => FormattableString.Invariant($"{TrialKeyWithoutStage(expires)} @{Stage(outlook.DaysLeft)}"),
-            LicenseOutlookKind.PaidEnding => FormattableString.Invariant($"PaidEnding {expires:yyyy-MM-dd}"),
+            LicenseOutlookKind.Nearing => FormattableString.Invariant($"PaidEnding {expires:yyyy-MM-dd}"),
             _ => null
         };
     }
@@ -90,7 +90,7 @@ public sealed class LicenseExpiryNotifier
 
         Log.Warning("Licence ({Type}) ends on {Date:dd/MM/yyyy}, in {Days} day(s){Why} - warning the user",
             outlook.TypeName, deadline, outlook.DaysLeft,
-            outlook.Kind == LicenseOutlookKind.PaidEnding ? $", renewal failed ({problem})" : "");
+            outlook.Kind == LicenseOutlookKind.Nearing ? $", renewal failed ({problem})" : "");
 
         // The trial's invitation to buy: remembered BEFORE it is sent, so a failed delivery is
         // not repeated at every later check.
@@ -111,7 +111,7 @@ public sealed class LicenseExpiryNotifier
                       _messages.TrialEndingNotice(deadline, outlook.DaysLeft, _licenseCommandAvailable, _purchaseUrl))
                 : await _notifications.SendWarning(
                     _messages.LicenseEndingSubject(outlook.DaysLeft),
-                    _messages.LicenseEndingNotice(deadline, outlook.DaysLeft, problem, _purchaseUrl));
+                    _messages.LicenseEndingNotice(deadline, outlook.DaysLeft, problem ?? RenewalProblem.Unknown, _purchaseUrl));
         }
         catch (Exception ex)
         {

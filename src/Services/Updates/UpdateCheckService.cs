@@ -70,7 +70,7 @@ public class UpdateCheckService : BackgroundService
                 CheckInterval.TotalHours);
 
             // Catalog language: the changelog translation matches the alert text.
-            var checker = new UpdateChecker("LormeDor", _messages.LanguageCode, "https://updates.example/api/updatecheck");
+            var checker = new UpdateChecker("LormeDor", _messages.LanguageCode, _config.Endpoint);
 
             while (!stoppingToken.IsCancellationRequested)
             {
