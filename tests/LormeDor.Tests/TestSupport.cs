@@ -20,7 +20,7 @@ internal static class TestSupport
 
     public static string NewDirectory() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "lormedor-" + Guid.NewGuid())).FullName;
 
-    public static IConfiguration Settings(int smtpPort, bool enabled = true, params (string Key, string Value)[] more) =>
+    public static IConfiguration Settings(int smtpPort, bool enabled = true) =>
         new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
         {
             ["Notification:Enabled"] = enabled.ToString(),
@@ -29,7 +29,7 @@ internal static class TestSupport
             ["Notification:UseSsl"] = "false",
             ["Notification:FromAddress"] = "daemon@home.test",
             ["Notification:ToAddress"] = "owner@home.test",
-        }.Concat(more.Select(pair => KeyValuePair.Create(pair.Key, (string?)pair.Value)))).Build();
+        }).Build();
 
     /// <summary>The e-mail channel as AddNotificationChannels registers it; <paramref name="log"/> collects what it logs.</summary>
     public static INotificationService Channel(IConfiguration settings, List<Exception?>? log = null) =>

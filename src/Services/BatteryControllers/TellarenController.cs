@@ -29,6 +29,9 @@ public sealed class TellarenController : ITellarenController
         }
     }
 
-    public async Task ResumeBattery() =>
-        (await Http.PostAsync($"http://{_address}/resume", null)).EnsureSuccessStatusCode();
+    public async Task ResumeBattery()
+    {
+        using var response = await Http.PostAsync($"http://{_address}/resume", null);
+        response.EnsureSuccessStatusCode();
+    }
 }
