@@ -82,7 +82,11 @@ try
     var wasPaused = pausedState.Exists();
     if (wasPaused)
     {
-        await restore.RestoreAsync();
+        // A battery back in service leaves no pause for the next start to lift.
+        if (await restore.RestoreAsync())
+        {
+            pausedState.Delete();
+        }
     }
     else
     {

@@ -151,7 +151,7 @@ public class UpdateCheckService : BackgroundService
 
         try
         {
-            await _notificationService.SendInfo(
+            var sent = await _notificationService.SendInfo(
                 _messages.UpdateAvailableSubject(info.LatestVersion),
                 _messages.UpdateAvailableBody(
                     info.LatestVersion,
@@ -160,6 +160,12 @@ public class UpdateCheckService : BackgroundService
                     changelog?.Text,
                     nonEmptyDownloadUrl,
                     blogUrl));
+            if (!sent)
+            {
+                _logger.LogWarning("No channel took the update notice for version {Version}", info.LatestVersion);
+                return;
+            }
+
             _logger.LogInformation("Update notice sent for version {Version}", info.LatestVersion);
         }
         catch (Exception ex)
