@@ -9,7 +9,7 @@ using LormeDor.Services.Notifications;
 namespace LormeDor.Services.Assistant;
 
 /// <summary>
-/// The e-mail step of the setup (#397 Q6): asks for the SMTP settings and sends a test
+/// The e-mail step of the setup: asks for the SMTP settings and sends a test
 /// e-mail. After a test that fails the user may fix all fields and retry as often as
 /// wanted — e-mail is only switched on by a test that passed, or when the user keeps the
 /// settings anyway.
@@ -82,7 +82,7 @@ public static class EmailSetupStep
 
             document.Set("Notification:Username", username);
 
-            // The secret file wins even when the config file also holds a password (#389).
+            // The secret file wins even when the config file also holds a password.
             string secretFile = document.GetString("SecretFile") ?? string.Empty;
             // Only checked when a secret file is configured; an empty path means the config file
             // holds the password.
@@ -119,7 +119,7 @@ public static class EmailSetupStep
                 ToAddress = to,
             };
 
-            // The secret file wins (#389) and no password was entered here: a test would not
+            // The secret file wins and no password was entered here: a test would not
             // show whether the password the daemon uses works. Stop and say so before sending.
             if (secretFileWins && password.Length == 0)
             {
@@ -270,5 +270,5 @@ public static class EmailSetupStep
     }
 }
 
-/// <summary>What the e-mail step learned from one test send (#397 Q6, #401).</summary>
+/// <summary>What the e-mail step learned from one test send.</summary>
 public readonly record struct EmailTestOutcome(bool Sent, EmailFailure Failure, string Detail = "");

@@ -13,7 +13,7 @@ public sealed record SetupPrompts(
     Func<string, bool> SecretFileDefines);
 
 /// <summary>
-/// What scanning the network found at one address (#397 Q6 discovery).
+/// What scanning the network found at one address.
 /// </summary>
 public sealed record DiscoveredDevice(
     DiscoveredKind Kind, string Address, string Detail, bool AuthenticationEnabled);
