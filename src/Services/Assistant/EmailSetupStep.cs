@@ -1,5 +1,4 @@
 using System.Text.Json;
-using System.Text.Json.Nodes;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using LormeDor.Configuration;
@@ -34,7 +33,7 @@ public static class EmailSetupStep
         {
             // Declining only writes false when it was on, so a file that never had the key stays
             // untouched.
-            if (wasEnabled) document.Set("Notification:Enabled", (JsonNode)false);
+            if (wasEnabled) document.Set("Notification:Enabled", false);
             console.Report(CheckLevel.Info, messages.SetupEmailSkipped);
             return;
         }

@@ -422,7 +422,6 @@ public abstract class MessageCatalog
         List<string> body = [UpdateAvailableIntro(latestVersion, currentVersion), string.Empty, UpdateInstallsNothing];
         if (!string.IsNullOrEmpty(changelogText))
         {
-            string text = changelogText;
             body.Add(string.Empty);
             // The heading says "what's new" only when the changelog belongs to the version on
             // offer. Otherwise it names the changelog's own version, and an empty name is used
@@ -430,7 +429,7 @@ public abstract class MessageCatalog
             body.Add(changelogVersion == latestVersion
                 ? WhatsNewIn(latestVersion)
                 : ChangelogOfVersion(changelogVersion ?? string.Empty));
-            body.Add(text);
+            body.Add(changelogText);
         }
 
         body.Add(string.Empty);

@@ -83,9 +83,8 @@ public sealed class UpdateChecker
         else if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX)) platform = "macos";
         else platform = null;
 
-        string? arch;
-        arch = RuntimeInformation.ProcessArchitecture == Architecture.X64 ? "x64" :
-               RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? "arm64" : null;
+        string? arch = RuntimeInformation.ProcessArchitecture == Architecture.X64 ? "x64" :
+                       RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? "arm64" : null;
 
         var version = AppIdentity.GetCleanVersion();
         var lang = string.IsNullOrWhiteSpace(Language) ? "en" : Language;
