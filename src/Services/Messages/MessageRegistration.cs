@@ -12,7 +12,7 @@ public static class MessageRegistration
     /// Registers the catalog named by the configuration.
     /// </summary>
     public static IServiceCollection AddMessageCatalog(this IServiceCollection services,
-        Microsoft.Extensions.Configuration.IConfiguration configuration) =>
+        IConfiguration configuration) =>
         services.AddMessageCatalog(MessageCatalog.From(configuration));
 
     /// <summary>

@@ -34,7 +34,7 @@ public class UpdateCheckService : BackgroundService
     /// <summary>Cadence of the update check.</summary>
     private static readonly TimeSpan CheckInterval = TimeSpan.FromHours(1);
 
-    private readonly Microsoft.Extensions.Logging.ILogger<UpdateCheckService> _logger;
+    private readonly ILogger<UpdateCheckService> _logger;
 
     /// <summary>Message catalog: subject and notification text sent to recipients.</summary>
     private readonly MessageCatalog _messages;
@@ -50,9 +50,9 @@ public class UpdateCheckService : BackgroundService
     private bool _settled;
 
     public UpdateCheckService(
-        Microsoft.Extensions.Options.IOptions<UpdateConfig> config,
+        IOptions<UpdateConfig> config,
         INotificationService notificationService,
-        Microsoft.Extensions.Logging.ILogger<UpdateCheckService> logger,
+        ILogger<UpdateCheckService> logger,
         MessageCatalog? messages = null)
     {
         _config = config.Value;
